@@ -439,7 +439,7 @@ namespace Sanity
         /// With "Current" at a stable meter there is no tier to fire at, so Uneasy is used. Indexes
         /// 1 to 3 are cast straight to tiers, so they must line up with the StrengthNames order.
         /// </summary>
-        SanityTier StrengthTier() => strength > 0 ? (SanityTier)strength : (SanityMeter.Tier == SanityTier.Stable ? SanityTier.Uneasy : SanityMeter.Tier);
+        SanityTier StrengthTier() => strength > 0 ? (SanityTier)strength : (SanityMeter.Tier == SanityTier.Calm ? SanityTier.Uneasy : SanityMeter.Tier);
 
         /// <summary>
         /// The result is never longer than length: for example, 50 characters cut at 44 give 43

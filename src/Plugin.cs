@@ -16,8 +16,8 @@ namespace Sanity
     public class Plugin : BaseUnityPlugin
     {
         public const string Id = "Calvetro.Sanity";
-        public static string Name => "Sanity";
-        public static string Version => "0.0.1";
+        public const string Name = "Sanity";
+        public const string Version = "0.0.1";
 
         internal static ManualLogSource Log { get; private set; }
 

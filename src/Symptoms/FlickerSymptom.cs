@@ -94,9 +94,9 @@ namespace Sanity.Symptoms
                 return "no lit facility here";
             float light = NearestVisibleLight(player, roundManager, out string why, out bool standingIn);
             if (light < 0f) return why;
-            // Tense and above asks for the extra flicker, Breaking alone for the violent one, as
+            // Disturbed and above asks for the extra flicker, Breaking alone for the violent one, as
             // in Flick.
-            roundManager.FlickerLights(tier >= SanityTier.Tense, tier == SanityTier.Breaking);
+            roundManager.FlickerLights(tier >= SanityTier.Disturbed, tier == SanityTier.Breaking);
             Telemetry.Event("FLICKER", light, FormattableString.Invariant($"chained, {(standingIn ? "standing in" : "looking at")} a light {light:F1}m away"));
             return "";
         }
@@ -104,7 +104,7 @@ namespace Sanity.Symptoms
         void Flick(PlayerControllerB player, SanityTier tier, RoundManager roundManager,
             float light, bool standingIn)
         {
-            bool extra = tier >= SanityTier.Tense;
+            bool extra = tier >= SanityTier.Disturbed;
             bool violent = tier == SanityTier.Breaking;
             roundManager.FlickerLights(extra, violent);
             Telemetry.Event("FLICKER", light,

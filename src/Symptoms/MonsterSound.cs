@@ -30,8 +30,8 @@ namespace Sanity.Symptoms
         /// A count range above one makes the sound a run of clips with gaps between.
         /// </summary>
         internal bool Rhythmic => MaxCount > 1;
-        internal float MinGap;
-        internal float MaxGap;
+        internal float MinGap = 10f;
+        internal float MaxGap = 15f;
         internal bool GapAfterClip;
     }
 

@@ -295,9 +295,9 @@ internal sealed class PresenceSymptom : Symptom
             return left > 0f ? FormattableString.Invariant($"gone (cooldown {left:F0} s)") : "gone";
         }
         return FormattableString.Invariant(
-               $"{phase}, {MaskName}, {Vector3.Distance(player.transform.position, position):F1} m " +
-               $"{PhantomPlacement.Side(player, position)}, {Mathf.Max(0f, endsAt - Time.time):F0} s left" +
-               $"{(silencedByTurn ? ", silent (you turned)" : inBurst ? ", moving" : ", still")}");
+               $"{phase}, {MaskName}, {Vector3.Distance(player.transform.position, position):F1} m ") +
+               FormattableString.Invariant($"{PhantomPlacement.Side(player, position)}, {Mathf.Max(0f, endsAt - Time.time):F0} s left") +
+               (silencedByTurn ? ", silent (you turned)" : inBurst ? ", moving" : ", still");
     }
 
     // Debug aid: a red sphere where it stands.
@@ -359,9 +359,9 @@ internal sealed class PresenceSymptom : Symptom
         // set piece.
         if (phase != Phase.Withdraw && mate >= 0f && mate <= TeammateRadius) Begin(Phase.Withdraw, "company came");
 
-        // Sanity recovering to Normal also ends it early. Begin(Withdraw) sets endsAt to now, so
+        // Sanity recovering to Calm also ends it early. Begin(Withdraw) sets endsAt to now, so
         // the 20 s grace below counts from the start of the withdrawal.
-        if (phase != Phase.Withdraw && (Time.time >= endsAt || SanityMeter.Tier == SanityTier.Normal))
+        if (phase != Phase.Withdraw && (Time.time >= endsAt || SanityMeter.Tier == SanityTier.Calm))
             Begin(Phase.Withdraw, "time's up");
         // Closing in needs Breaking and at least 8 s since the start, so it cannot rush the player
         // the moment it appears.
@@ -793,7 +793,7 @@ internal sealed class PresenceSymptom : Symptom
         else if (maskCue != null && maskCueClips != null)
             PhantomStepsSymptom.PlayMonsterStep(feet, place + Vector3.up * 0.8f, maskCue, maskCueClips);
         else
-            PhantomStepsSymptom.PlayStep(feet, place + Vector3.up * 0.3f, player.currentFootstepSurfaceIndex, running: true);
+            PhantomStepsSymptom.PlayStep(feet, place + Vector3.up * 0.3f, player.currentFootstepSurfaceIndex, sprinting: true);
         return "last step";
     }
 
