@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
 using UnityEngine;
@@ -494,6 +496,8 @@ namespace Example
             Console.WriteLine(FormattableString.Invariant(
                 $"round: {(World.Round == null ? "gone" : World.Round.inShipPhase ? "in orbit" : $"on {World.Level.PlanetName} ({World.Level.currentWeather})")}, day {clock.normalizedTimeOfDay:F3}, sun {clock.sunAnimator.GetFloat("timeOfDay"):F3}, power {(World.Breaker.isPowerOn ? "on" : "off")}, lights flickered {World.Rounds.flickerCount}x{(World.Rounds.flickerCount > 0 ? " (last: " + World.Rounds.lastFlicker + ")" : "")}"));
             foreach (string thing in Things()) Console.WriteLine("  " + thing);
+            foreach (PluginInfo mod in Chainloader.PluginInfos.Values.Where(p => p.Instance != Loader.Plugin))
+                Console.WriteLine("mod: " + mod.Instance);
         }
 
         // What is within 25 m, nearest first.
