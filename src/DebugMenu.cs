@@ -243,6 +243,8 @@ namespace Sanity
                 {
                     if (weDisabledLook)
                         player.disableLookInput = false;
+                    // Ownership of the look flag is given back with it.
+                    weDisabledLook = false;
                     // Locking the cursor while the quick menu, terminal or another menu is open
                     // would leave that menu unusable.
                     if (!player.quickMenuManager.isMenuOpen && !player.inTerminalMenu && !player.inSpecialMenu)
@@ -252,10 +254,6 @@ namespace Sanity
                     }
                 }
             }
-            // Cleared on both paths. After closing, ownership of the look flag is given back.
-            // After opening, this clears the flag that was just set, so the close path never
-            // re-enables look.
-            weDisabledLook = false;
         }
 
         void OnGUI()
