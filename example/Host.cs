@@ -19,6 +19,8 @@ namespace Example
     internal sealed class Host
     {
         internal const float FrameSeconds = 0.02f;
+        // Taking an item takes half a second, as the game's grab does.
+        private const int GrabFrames = 25;
         private const float WalkSpeed = 2.6f, SprintSpeed = 5.5f, WalkStep = 0.5f, SprintStep = 0.32f, Reach = 3.5f;
 
         private readonly Dictionary<string, Action<string[]>> commands;
@@ -95,6 +97,7 @@ namespace Example
             World.Clock.currentDayTime = 0f;
             World.Clock.normalizedTimeOfDay = 0f;
             World.Clock.currentDayTimeStarted = true;
+            Frames(1);
             Console.WriteLine($"landed on {World.Level.PlanetName}, weather {weather}, day speed x{World.Level.DaySpeedMultiplier}");
         }
 
@@ -108,6 +111,7 @@ namespace Example
                 Bring(player);
                 Place(player, "ship", World.ShipSpot + (player == Local ? Vector3.zero : Vector3.right * 2f));
             }
+            Frames(1);
             Console.WriteLine("back in orbit; the day is over");
         }
 
@@ -123,6 +127,7 @@ namespace Example
             float fraction = Mathf.Clamp01((hours + minutes / 60f - 6f) / clock.numberOfHours);
             clock.currentDayTime = fraction * clock.totalTime;
             clock.normalizedTimeOfDay = fraction;
+            Frames(1);
             Console.WriteLine(FormattableString.Invariant($"the day's clock is at {fraction:F3} of the day"));
         }
 
@@ -136,6 +141,7 @@ namespace Example
                 : place == "ship" ? World.ShipSpot
                 : throw new HostError("expected inside, outside or ship");
             Place(Local, place, spot);
+            Frames(1);
             Console.WriteLine($"{Local.playerUsername} is {Where(Local)}");
         }
 
@@ -160,6 +166,7 @@ namespace Example
                     break;
                 default: throw new HostError("expected inside, outside, ship, near or far");
             }
+            Frames(1);
             Console.WriteLine(FormattableString.Invariant($"{mate.playerUsername} is {Where(mate)}, {Vector3.Distance(mate.transform.position, Local.transform.position):F1} m from you"));
         }
 
@@ -216,6 +223,7 @@ namespace Example
         {
             float degrees = Number(words, 0, "degrees");
             Local.transform.rotation = Quaternion.AngleAxis(degrees, Vector3.up) * Local.transform.rotation;
+            Frames(1);
             Console.WriteLine(FormattableString.Invariant($"facing {Local.transform.eulerAngles.y:F0}°"));
         }
 
@@ -230,6 +238,7 @@ namespace Example
             float pitch = (float)(-Math.Atan2(toward.y, new Vector3(toward.x, 0f, toward.z).magnitude) * 180.0 / Math.PI);
             Local.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
             eye.rotation = Quaternion.Euler(pitch, yaw, 0f);
+            Frames(1);
             Console.WriteLine(FormattableString.Invariant($"looking at {name}, {toward.magnitude:F1} m away"));
         }
 
@@ -260,7 +269,7 @@ namespace Example
             if (player == Local && distance > Local.grabDistance + 0.5f) throw new HostError(FormattableString.Invariant($"{name} is out of reach ({distance:F1} m)"));
             if (!World.Hold(player, item)) throw new HostError(player.playerUsername + "'s slots are full");
             if (player == Local) InputSystem.actions.FindAction("Interact").Press();
-            Frames(1);
+            Frames(GrabFrames);
             Console.WriteLine($"{player.playerUsername} took {item.itemProperties.itemName}");
         }
 

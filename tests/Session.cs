@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using Example;
 using UnityEngine;
@@ -48,7 +49,38 @@ namespace Sanity.Tests
                         Loader.Plugin.Config[section, line.Substring(0, equals).Trim()].SetSerializedValue(line.Substring(equals + 1));
                 }
             }
+            SanityMeter.Frozen = SanityDirector.Paused = SanityDirector.IgnoreConditions = SanityDirector.ChainsAlways = false;
+            SanityDirector.IgnoreGapsNatural = SanityDirector.IgnoreGapsForced = false;
             UnityEngine.Random.InitState(7);
+            Play("config Telemetry.EnableTelemetry true");
+            mark = TelemetryLines().Length;
+        }
+
+        private int mark;
+
+        internal World World => host.World;
+
+        // Sets the meter as the debug window's presets do (only on a moon).
+        internal static void SetSanity(float value) => SanityMeter.DebugSetSanity(value);
+
+        // This test's telemetry rows of one event, split into columns.
+        internal string[][] Events(string name) =>
+            TelemetryLines().Skip(mark).Select(line => line.Split(',')).Where(row => row.Length > 4 && row[4] == name).ToArray();
+
+        private static string[] TelemetryLines()
+        {
+            typeof(Telemetry).GetMethod("Flush", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            if (Telemetry.FilePath.Length == 0) return Array.Empty<string>();
+            using (var reader = new StreamReader(new FileStream(Telemetry.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        // Puts you beside an item, facing it, so it is in reach.
+        internal void Beside(string item)
+        {
+            Vector3 at = World.Items[item].transform.position;
+            World.Local.transform.position = at - new Vector3(0f, 0f, 1.5f);
+            Play("look " + item);
         }
 
         // Runs the commands as the host reads them and returns all that was printed.
