@@ -16,7 +16,7 @@ namespace Example
     internal sealed class World
     {
         internal const int PropLayer = 6, RoomLayer = 8, InteractLayer = 9, PlayerLayer = 3;
-        internal const float RoomLength = 12f, HalfWidth = 4f, Height = 3f;
+        internal const float RoomLength = 16f, HalfWidth = 4f, Height = 3f;
         internal static readonly Vector3 FacilityOrigin = new Vector3(0f, -150f, 500f);
         internal static readonly Vector3 ShipSpot = Vector3.zero, OutsideSpot = new Vector3(0f, 0f, 12f);
 
@@ -36,7 +36,7 @@ namespace Example
         internal readonly List<EnemyAI> Enemies = new List<EnemyAI>();
 
         // Spots each place offers for a teammate, and the kinds of enemy by the word the host takes.
-        internal static readonly Vector3[] InsideSpots = Enumerable.Range(0, 3).Select(i => FacilityOrigin + new Vector3(0f, 0f, RoomLength * i + 6f)).ToArray();
+        internal static readonly Vector3[] InsideSpots = Enumerable.Range(0, 3).Select(i => FacilityOrigin + new Vector3(0f, 0f, RoomLength * i + RoomLength / 2f)).ToArray();
         internal static readonly Vector3[] OutsideSpots = { new Vector3(0f, 0f, 15f), new Vector3(30f, 0f, 40f), new Vector3(-30f, 0f, 40f) };
         internal static readonly string[] EnemyKinds = { "bug", "spider", "thumper", "dog", "fox", "hawk" };
 
@@ -76,7 +76,7 @@ namespace Example
             Round.connectedPlayersAmount = Players.Length - 1;
             round.GetComponent<GameNetworkManager>().localPlayerController = Local;
 
-            Items["walkie"] = Walkie("walkie", new Vector3(3f, 0f, -2f));
+            Items["walkie"] = Walkie("walkie", new Vector3(1.5f, 0f, 1f));
             WalkieTalkie teammates = Walkie("walkie2", Vector3.zero);
             Hold(Players[1], teammates);
             teammates.isBeingUsed = true;
@@ -183,7 +183,7 @@ namespace Example
 
             for (int room = 0; room < 4; room++)
             {
-                GameObject fitting = Make("light" + (room + 1), o + new Vector3(0f, 2.8f, RoomLength * room + 6f), facility.transform);
+                GameObject fitting = Make("light" + (room + 1), o + new Vector3(0f, 2.8f, RoomLength * room + RoomLength / 2f), facility.transform);
                 Light light = fitting.AddComponent<Light>();
                 Lights.Add(light);
                 Rounds.allPoweredLights.Add(light);

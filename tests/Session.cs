@@ -75,6 +75,18 @@ namespace Sanity.Tests
                 return reader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
         }
 
+        // The debug window's fire button for a symptom, at the tier the meter is set to, the recovery
+        // check waived as its "Ignore gaps" switch does: what it said, then what was printed.
+        internal string Fire(string key, float sanity)
+        {
+            SetSanity(sanity);
+            SanityDirector.IgnoreGapsForced = true;
+            string said = "";
+            Play("wait 0.02");
+            string printed = Capture(() => said = SanityDirector.DebugFire(World.Local, SanityDirector.Find(key), SanityMeter.Tier));
+            return said + "\n" + printed;
+        }
+
         // Puts you beside an item, facing it, so it is in reach.
         internal void Beside(string item)
         {
