@@ -134,7 +134,7 @@ namespace Sanity.Tests
         {
             session.Play("land", "go inside", "spawn spider near", "wait 1", "scare 0.6");
             Assert.Contains("Bunker spider", session.Events("ECHO").Single()[6]);
-            session.Play("wait 61");
+            session.Play("wait 61", "turn 90");
             session.Fire("PhantomSound", 60f);
             Assert.Contains("Bunker spider footsteps x", session.Events("PHANTOM_SOUND").Single()[6]);
             Assert.EndsWith("(echo of a real scare)", session.Events("PHANTOM_SOUND").Single()[6]);
