@@ -180,11 +180,13 @@ namespace Example
             player.currentFootstepSurfaceIndex = place == "inside" ? 0 : place == "outside" ? 1 : 2;
         }
 
-        // walk METRES [sprint]: straight ahead at a walk or a sprint, with footsteps; a wall or a
-        // closed door stops the walk, and a door's trigger is touched on the way in.
+        // walk METRES [sprint]: straight ahead (back, for less than nothing) at a walk or a sprint,
+        // with footsteps; a wall or a closed door stops the walk, and a door's trigger is touched
+        // on the way in.
         private void Walk(string[] words)
         {
-            float metres = Number(words, 0, "metres");
+            float metres = Number(words, 0, "metres"), back = metres < 0f ? -1f : 1f;
+            metres = Mathf.Abs(metres);
             bool sprint = words.Length > 1 && words[1].Equals("sprint", StringComparison.OrdinalIgnoreCase);
             float speed = sprint ? SprintSpeed : WalkSpeed, interval = sprint ? SprintStep : WalkStep;
             Collider body = Local.GetComponent<Collider>();
@@ -194,7 +196,7 @@ namespace Example
             string stopped = "";
             while (walked < metres && stopped.Length == 0)
             {
-                Vector3 ahead = Flat(Local.transform.forward);
+                Vector3 ahead = Flat(Local.transform.forward) * back;
                 float step = Mathf.Min(speed * FrameSeconds, metres - walked);
                 Vector3 chest = Local.transform.position + Vector3.up;
                 if (Physics.Raycast(new Ray(chest, ahead), out RaycastHit hit, step + 0.3f, 1 << World.RoomLayer, QueryTriggerInteraction.Ignore))
