@@ -97,14 +97,15 @@ namespace UnityEngine
             string.Join(Environment.NewLine, shown.GroupBy(e => e.Row).Select(line => string.Join("  ", line.Select(e => e.Text))));
 
         // Finds the control on the last frame's screen: by its own caption first, else the first
-        // control whose text, read on along its row, begins with the label (so "[x] Flicker" is the
-        // untitled tick before the Flicker button). False when nothing there matches.
+        // control whose text, read on with the captions after it on its row, begins with the label
+        // (so "[x] Flicker" is the untitled tick before the Flicker button). False when nothing
+        // there matches.
         public static bool Click(string label)
         {
             string wanted = Squash(label);
             int index = shown.FindIndex(e => e.Clickable && string.Equals(Squash(e.Caption), wanted, StringComparison.OrdinalIgnoreCase));
             if (index < 0)
-                index = shown.FindIndex(e => e.Clickable && Squash(string.Join(" ", shown.SkipWhile(o => o != e).TakeWhile(o => o.Row == e.Row).Select(o => o.Text)))
+                index = shown.FindIndex(e => e.Clickable && Squash(e.Text + " " + string.Join(" ", shown.SkipWhile(o => o != e).Skip(1).TakeWhile(o => o.Row == e.Row).Select(o => o.Caption)))
                     .StartsWith(wanted, StringComparison.OrdinalIgnoreCase));
             pendingClick = index;
             return index >= 0;
