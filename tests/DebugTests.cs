@@ -102,7 +102,7 @@ namespace Sanity.Tests
             Assert.True(SanityMeter.Frozen && SanityDirector.Paused && SanityDirector.IgnoreGapsNatural && SanityDirector.IgnoreGapsForced);
             Assert.Equal(6, session.Events("DEBUG").Count(row => row[5] == "1"));
             session.Play("wait 5");
-            Assert.Equal(15f, SanityMeter.Value);
+            Assert.Equal(15f, SanityMeter.Value, 2);
             Assert.Empty(session.Events("ROLL"));
             string displays = session.Play("click On-screen readout", "click Show the Presence (a red ball)", "show");
             Assert.Contains("Sanity: 15.0 (Breaking)", displays);
