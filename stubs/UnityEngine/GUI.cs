@@ -80,7 +80,10 @@ namespace UnityEngine
         private static List<Element> drawing = new List<Element>();
         private static List<Element> shown = new List<Element>();
         private static int row, rowDepth;
-        private static int pendingClick = -1, click = -1;
+        // A click is held as the control's caption and which of the controls so captioned it was, so
+        // it lands on the same control in the next frame even if other text moved in above it.
+        private static (string Caption, int Nth)? pendingClick, click;
+        private static readonly Dictionary<string, int> drawn = new Dictionary<string, int>();
         private static float? pendingSlide, slide;
 
         public static GUISkin skin { get; } = new GUISkin();
@@ -107,8 +110,10 @@ namespace UnityEngine
             if (index < 0)
                 index = shown.FindIndex(e => e.Clickable && Squash(e.Text + " " + string.Join(" ", shown.SkipWhile(o => o != e).Skip(1).TakeWhile(o => o.Row == e.Row).Select(o => o.Caption)))
                     .StartsWith(wanted, StringComparison.OrdinalIgnoreCase));
-            pendingClick = index;
-            return index >= 0;
+            if (index < 0) return false;
+            string caption = shown[index].Caption;
+            pendingClick = (caption, shown.Take(index).Count(e => e.Clickable && e.Caption == caption));
+            return true;
         }
 
         public static void Slide(float value) => pendingSlide = value;
@@ -120,7 +125,8 @@ namespace UnityEngine
             rowDepth = 0;
             click = pendingClick;
             slide = pendingSlide;
-            pendingClick = -1;
+            drawn.Clear();
+            pendingClick = null;
             pendingSlide = null;
         }
 
@@ -134,9 +140,13 @@ namespace UnityEngine
         // Returns whether the host's click landed on this control.
         internal static bool Draw(string text, string caption, bool clickable)
         {
+            caption = caption ?? "";
             if (rowDepth == 0) row++;
-            drawing.Add(new Element { Text = text ?? "", Caption = caption ?? "", Clickable = clickable, Row = row });
-            return clickable && drawing.Count - 1 == click;
+            drawing.Add(new Element { Text = text ?? "", Caption = caption, Clickable = clickable, Row = row });
+            if (!clickable) return false;
+            drawn.TryGetValue(caption, out int nth);
+            drawn[caption] = nth + 1;
+            return click == (caption, nth);
         }
 
         internal static float Slider(float value, float left, float right)
