@@ -40,7 +40,7 @@ namespace Example
                 ["open"] = Open, ["pick"] = Pick, ["talk"] = Talk, ["hurt"] = Hurt, ["scare"] = Scare, ["die"] = Die,
                 ["revive"] = Revive, ["spawn"] = Spawn, ["sync"] = Sync, ["key"] = Key, ["action"] = PressAction,
                 ["click"] = Click, ["slide"] = Slide, ["config"] = Config, ["breaker"] = Breaker, ["prompt"] = Prompt,
-                ["disconnect"] = Disconnect, ["show"] = Show, ["seed"] = Seed, ["quit"] = Quit,
+                ["camera"] = CameraCommand, ["disconnect"] = Disconnect, ["show"] = Show, ["seed"] = Seed, ["quit"] = Quit,
             };
         }
 
@@ -63,7 +63,7 @@ namespace Example
                 return;
             }
             try { command(words.Skip(1).ToArray()); }
-            catch (HostError e) { Console.WriteLine("error: " + e.Message); }
+            catch (Exception e) { Console.WriteLine("error: " + e.Message); }
         }
 
         private sealed class HostError : Exception { internal HostError(string message) : base(message) { } }
@@ -466,6 +466,19 @@ namespace Example
             Local.cursorTip.enabled = Word(words, 0, "on or off").Equals("on", StringComparison.OrdinalIgnoreCase);
             Console.WriteLine("the game's prompt is " + (Local.cursorTip.enabled ? "working" : "broken"));
         }
+
+        // camera off: the game loses the player's camera, as after a game change the plug-in doesn't
+        // know of, so its hooks that read it fail.
+        private void CameraCommand(string[] words)
+        {
+            bool on = Word(words, 0, "on or off").Equals("on", StringComparison.OrdinalIgnoreCase);
+            if (!on && Local.gameplayCamera != null) lostCamera = Local.gameplayCamera;
+            Local.gameplayCamera = on ? lostCamera ?? Local.gameplayCamera : null;
+            Frames(1);
+            Console.WriteLine(on ? "your camera is back" : "your camera is gone");
+        }
+
+        private Camera lostCamera;
 
         // The round goes away under the player, as when the connection drops.
         private void Disconnect(string[] words)

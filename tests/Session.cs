@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -95,6 +96,23 @@ namespace Sanity.Tests
             Vector3 at = World.Items[item].transform.position;
             World.Local.transform.position = at - new Vector3(0f, 0f, 1.5f);
             Play("look " + item);
+        }
+
+        // The host as a user starts it, in a process of its own, in the given root: what it printed.
+        internal static string RunHost(string root, string script, params string[] mods)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
+            foreach (string mod in mods) start.ArgumentList.Add(mod);
+            start.Environment["SANITY_ROOT"] = root;
+            using (Process host = Process.Start(start))
+            {
+                host.StandardInput.Write(script);
+                host.StandardInput.Close();
+                string printed = host.StandardOutput.ReadToEnd();
+                host.WaitForExit();
+                return printed;
+            }
         }
 
         // Runs the commands as the host reads them and returns all that was printed.
