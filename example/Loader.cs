@@ -37,7 +37,7 @@ namespace Example
             GameObject host = new GameObject(type.FullName);
             MethodInfo add = typeof(GameObject).GetMethod(nameof(GameObject.AddComponent)).MakeGenericMethod(type);
             BaseUnityPlugin plugin = (BaseUnityPlugin)add.Invoke(host, null);
-            Chainloader.PluginInfos[plugin.Info.GUID] = new PluginInfo { Metadata = plugin.Info, Instance = plugin };
+            Chainloader.PluginInfos[plugin.Info.GUID] = new PluginInfo { Instance = plugin };
             return plugin;
         }
     }

@@ -259,7 +259,7 @@ namespace Example
             Box(body, new Vector3(0.4f, 0.4f, 0.4f), false, new Vector3(0f, 0.2f, 0f));
             body.AddComponent<Renderer>();
             Source(body, 1f, 15f);
-            Make(name + " scan node", at + new Vector3(0f, 0.3f, 0f), body.transform).AddComponent<ScanNodeProperties>().headerText = kind.itemName;
+            Make(name + " scan node", at + new Vector3(0f, 0.3f, 0f), body.transform).AddComponent<ScanNodeProperties>();
             T item = body.AddComponent<T>();
             item.itemProperties = kind;
             item.scrapValue = value;
@@ -285,7 +285,6 @@ namespace Example
             if (slot < 0) return false;
             if (player.currentlyHeldObjectServer != null) player.currentlyHeldObjectServer.isPocketed = true;
             player.ItemSlots[slot] = item;
-            player.currentItemSlot = slot;
             player.currentlyHeldObjectServer = item;
             item.isHeld = true;
             item.isPocketed = false;
@@ -301,7 +300,7 @@ namespace Example
         {
             GameObject prefabs = Root("Prefabs");
             prefabs.SetActive(false);
-            EnemyType Kind(string word) => new EnemyType { enemyName = word, enemyPrefab = Enemy(word, prefabs.transform, Vector3.zero).gameObject };
+            EnemyType Kind(string word) => new EnemyType { enemyPrefab = Enemy(word, prefabs.transform, Vector3.zero).gameObject };
             SpawnableEnemyWithRarity Spawn(string word, int rarity) => new SpawnableEnemyWithRarity { enemyType = Kind(word), rarity = rarity };
             Level.Enemies.AddRange(new[] { Spawn("bug", 50), Spawn("spider", 30), Spawn("thumper", 20) });
             Level.OutsideEnemies.AddRange(new[] { Spawn("dog", 40), Spawn("fox", 20) });

@@ -15,10 +15,7 @@ public class Item
     public AudioClip dropSFX;
 }
 
-public class ScanNodeProperties : MonoBehaviour
-{
-    public string headerText = "";
-}
+public class ScanNodeProperties : MonoBehaviour { }
 
 public class GrabbableObject : NetworkBehaviour
 {

@@ -68,7 +68,6 @@ namespace GameNetcodeStuff
 
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public GrabbableObject ItemOnlySlot;
-        public int currentItemSlot;
         public GrabbableObject currentlyHeldObjectServer;
         public bool speakingToWalkieTalkie;
 

@@ -16,7 +16,6 @@ public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Floo
 
 public class EnemyType
 {
-    public string enemyName = "";
     public GameObject enemyPrefab;
 }
 
@@ -135,7 +134,7 @@ public class RoundManager : NetworkBehaviour
     {
         foreach (Animator light in allPoweredLightsAnimators) light.SetTrigger("Flicker");
         flickerCount++;
-        lastFlicker = $"{allPoweredLightsAnimators.Count} lights at {Time.time:F1}s"
+        lastFlicker = System.FormattableString.Invariant($"{allPoweredLightsAnimators.Count} lights at {Time.time:F1}s")
             + (flickerFlashlights ? ", flashlights too" : "") + (disableFlashlights ? ", violently" : "");
     }
 

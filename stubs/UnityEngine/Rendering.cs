@@ -24,7 +24,6 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public float range = 10f;
-        public float intensity = 1f;
     }
 
     public class Renderer : Component
