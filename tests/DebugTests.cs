@@ -14,7 +14,7 @@ namespace Sanity.Tests
         [Fact]
         public void F8ForcesARollOnOrOffTheMoonAndSaysWhenNothingCanPlay()
         {
-            string ignored = session.Play("key F8");
+            session.Play("key F8");
             Assert.Empty(session.Events("ROLL"));
             string orbit = session.Play("config Debug.EnableDebugKeys true", "key F8");
             Assert.Contains("[Info   :Sanity] Debug: no symptom could play here right now.", orbit);

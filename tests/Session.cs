@@ -68,8 +68,6 @@ namespace Sanity.Tests
         internal string[][] Events(string name) =>
             TelemetryLines().Skip(mark).Select(line => line.Split(',')).Where(row => row.Length > 4 && row[4] == name).ToArray();
 
-        internal string Trail => string.Join("\n", TelemetryLines().Skip(mark).Select(l => string.Join(",", l.Split(',').Skip(3).Take(4))).Where(l => !l.StartsWith("S,")));
-
         private static string[] TelemetryLines()
         {
             typeof(Telemetry).GetMethod("Flush", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
