@@ -305,10 +305,19 @@ namespace Example
             Console.WriteLine(held != null ? $"used {held.itemProperties.itemName}{(held is WalkieTalkie ? held.isBeingUsed ? ": on" : ": off" : "")}" : "used it up");
         }
 
-        // open DOOR: the interact press on a door in reach; a door that won't answer is rattled.
+        // open DOOR [NAME]: the interact press on a door in reach; a door that won't answer is
+        // rattled. A teammate opens it on their own machine, where nothing fakes it.
         private void Open(string[] words)
         {
             DoorLock door = Door(words);
+            if (words.Length > 1)
+            {
+                PlayerControllerB mate = Teammate(words[1]);
+                door.OpenOrCloseDoor(mate);
+                Frames(1);
+                Console.WriteLine($"{mate.playerUsername} {(door.isDoorOpened ? "opened" : "closed")} {door.name}");
+                return;
+            }
             float distance = Vector3.Distance(door.transform.position, Local.gameplayCamera.transform.position);
             if (distance > Reach) throw new HostError(FormattableString.Invariant($"{door.name} is out of reach ({distance:F1} m)"));
             InputSystem.actions.FindAction("Interact").Press();

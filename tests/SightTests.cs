@@ -40,6 +40,13 @@ namespace Sanity.Tests
             session.Play("turn -120", "open door1");
             Assert.True(session.World.Doors["door1"].isDoorOpened);
             Assert.Single(session.Events("FAKE_DOOR_AFTER"));
+            session.Play("open door1", "turn 180", "wait 31");
+            session.Fire("FakeLockedDoor", 40f);
+            StandAt(9f);
+            session.Play("wait 0.2");
+            StandAt(14f);
+            session.Play("look door1", "wait 0.1", "open door1 Ben", "wait 0.1");
+            Assert.StartsWith("door opened or really locked", session.Events("FAKE_DOOR_END").Last()[6]);
         }
 
         [Fact]
