@@ -23,7 +23,7 @@ namespace Sanity.Tests
             ? session.World.Doors[door].doorTrigger.hoverTip : session.World.Doors[door].doorTrigger.disabledHoverTip;
 
         [Fact]
-        public void ANearbyClosedDoorReadsLockedLookingAtItIsTheShowAndItEndsWhenYouLookAway()
+        public void ANearbyClosedDoorReadsLockedLookingAtItIsTheShowAndItEndsOnLookingAwayOrOpening()
         {
             session.Play("land", "go inside");
             StandAt(9f);

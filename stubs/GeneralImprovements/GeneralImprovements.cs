@@ -1,5 +1,6 @@
 // Stand-in for the GeneralImprovements mod: its HUD update shows the local player's health as an
 // HP number, every frame.
+using System.Runtime.CompilerServices;
 using BepInEx;
 using GameNetcodeStuff;
 
@@ -20,6 +21,7 @@ namespace GeneralImprovements.Patches
     {
         public static int HpNumber = 100;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Update()
         {
             PlayerControllerB player = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;

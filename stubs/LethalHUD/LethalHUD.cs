@@ -2,6 +2,7 @@
 // read the local player's health into what they show, refreshed every frame by its plugin, and a
 // hit shakes its number.
 using System.Collections;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using GameNetcodeStuff;
 
@@ -32,12 +33,14 @@ namespace LethalHUD.HUD
         public static int Number = 100;
         public static int Shakes;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void UpdateNumber()
         {
             PlayerControllerB player = LethalHudPlugin.Local();
             if (player != null) Number = player.health;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void ShakeOnHit(PlayerControllerB player) => Shakes++;
     }
 }
@@ -48,6 +51,7 @@ namespace LethalHUD.CustomHUD
     {
         public static int Health = 100;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void UpdateFromPlayer(PlayerControllerB player)
         {
             if (player != null) Health = player.health;
