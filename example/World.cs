@@ -315,9 +315,10 @@ namespace Example
             switch (word)
             {
                 case "bug":
-                    ai = body.AddComponent<HoarderBugAI>();
-                    ((HoarderBugAI)ai).chitterSFX = Clips("Hoarding bug chitter", 3);
-                    ((HoarderBugAI)ai).angryScreechSFX = Clips("Hoarding bug angry screech", 2);
+                    HoarderBugAI bug = body.AddComponent<HoarderBugAI>();
+                    bug.chitterSFX = Clips("Hoarding bug chitter", 3);
+                    bug.angryScreechSFX = Clips("Hoarding bug angry screech", 2);
+                    ai = bug;
                     break;
                 case "spider":
                     SandSpiderAI spider = body.AddComponent<SandSpiderAI>();
@@ -326,12 +327,14 @@ namespace Example
                     ai = spider;
                     break;
                 case "thumper":
-                    ai = body.AddComponent<CrawlerAI>();
-                    ((CrawlerAI)ai).longRoarSFX = Clips("Thumper roar", 2, 1.5f);
+                    CrawlerAI thumper = body.AddComponent<CrawlerAI>();
+                    thumper.longRoarSFX = Clips("Thumper roar", 2, 1.5f);
+                    ai = thumper;
                     break;
                 case "dog":
-                    ai = body.AddComponent<MouthDogAI>();
-                    ((MouthDogAI)ai).breathingSFX = Clip("Eyeless dog breathing", 1.2f);
+                    MouthDogAI dog = body.AddComponent<MouthDogAI>();
+                    dog.breathingSFX = Clip("Eyeless dog breathing", 1.2f);
+                    ai = dog;
                     break;
                 case "fox":
                     BushWolfEnemy fox = body.AddComponent<BushWolfEnemy>();
@@ -342,9 +345,10 @@ namespace Example
                     ai = fox;
                     break;
                 case "hawk":
-                    ai = body.AddComponent<BaboonBirdAI>();
-                    ((BaboonBirdAI)ai).cawLaughSFX = Clips("Baboon hawk caw", 2);
-                    ((BaboonBirdAI)ai).cawScreamSFX = Clips("Baboon hawk scream", 1);
+                    BaboonBirdAI hawk = body.AddComponent<BaboonBirdAI>();
+                    hawk.cawLaughSFX = Clips("Baboon hawk caw", 2);
+                    hawk.cawScreamSFX = Clips("Baboon hawk scream", 1);
+                    ai = hawk;
                     break;
                 default:
                     throw new ArgumentException("no enemy called " + word);
