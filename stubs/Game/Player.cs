@@ -58,7 +58,6 @@ namespace GameNetcodeStuff
         public Light helmetLight;
         public Animator playerBodyAnimator;
         public float specialAnimationWeight;
-        public float specialAnimationUntil;
         public int animationSyncsSent;
 
         public float grabDistance = 3f;
@@ -171,6 +170,7 @@ namespace GameNetcodeStuff
             Object.Destroy(item.gameObject);
         }
 
-        public void PlayQuickSpecialAnimation(float animTime) => specialAnimationUntil = Time.time + animTime;
+        // The body's short special animation: nothing to draw here.
+        public void PlayQuickSpecialAnimation(float animTime) { }
     }
 }
