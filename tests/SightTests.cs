@@ -111,9 +111,10 @@ namespace Sanity.Tests
             Assert.Equal("", Assess("door2b"));
             session.World.Doors["door2"].hauntedDoor = true;
             Assert.Equal("haunted door", Assess("door2b"));
-            session.Play("open door1");
+            // A teammate's use counts as much as your own.
+            session.Play("open door1 Ben");
             Assert.Equal("open or unlockable", Assess("door1"));
-            session.Play("open door1");
+            session.Play("open door1 Ben");
             Assert.Equal("used recently", Assess("door1"));
             session.Play("wait 31");
             Assert.Equal("", Assess("door1"));

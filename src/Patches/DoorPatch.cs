@@ -22,9 +22,8 @@ internal static class DoorPatch
     {
         try
         {
-            GameNetworkManager network = GameNetworkManager.Instance;
-            // Only doors the local player uses count; other players' door use is ignored.
-            if (network != null && playerWhoTriggered != null && playerWhoTriggered == network.localPlayerController)
+            // Any player's door use counts: a door a teammate just went through isn't locked.
+            if (playerWhoTriggered != null)
                 FakeLockedDoorSymptom.OnDoorUsed(__instance);
         }
         catch (Exception e) { Safety.Report("the door hook", e); }
