@@ -193,7 +193,7 @@ namespace Sanity
         private static void Stretch(AudioSource source, float factor)
         {
             // A factor of about one is left alone, so the template's volume is kept.
-            if (factor <= 1.001f) return;
+            if (Mathf.Abs(factor - 1f) <= 0.001f) return;
             source.minDistance *= factor;
             source.maxDistance *= factor;
             // Full volume is used because the widened range now does the work of making the sound

@@ -141,6 +141,8 @@ namespace Sanity.Tests
             string after = session.Fire("PhantomSteps", 60f);
             float Range(string printed) => float.Parse(Regex.Match(printed, @"from Sanity\.PhantomSteps .* range [\d.]+-([\d.]+)m").Groups[1].Value);
             Assert.Equal(Range(before) * 4f, Range(after), 1);
+            session.Play("wait 6", "config Tuning.PhantomLoudness 0.5");
+            Assert.Equal(Range(before) * 0.5f, Range(session.Fire("PhantomSteps", 60f)), 1);
         }
     }
 }
