@@ -118,12 +118,12 @@ namespace Sanity
             binTime += dt;
             YawBins[bin] += yawDelta;
             DistBins[bin] += dist;
-            // The bin closes when the time reaches 0.1 s, and any excess is dropped, not carried
-            // over. The new slot is zeroed before reuse because it still holds data from 3 s
+            // The bin closes when the time reaches 0.1 s, and any excess is carried into the next
+            // bin. The new slot is zeroed before reuse because it still holds data from 3 s
             // earlier.
             if (binTime >= BinSeconds)
             {
-                binTime = 0f;
+                binTime -= BinSeconds;
                 bin = (bin + 1) % Bins;
                 YawBins[bin] = 0f;
                 DistBins[bin] = 0f;

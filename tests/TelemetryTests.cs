@@ -90,9 +90,12 @@ namespace Sanity.Tests
             string sound = session.Events("REACTION").Single(row => row[6].Contains("name=PhantomSound"))[6];
             Assert.Matches("kind=real name=PhantomSound dir=1 start_angle=(1[0-7]|9)[0-9] turned=1 .* scan=1 ", sound);
             Assert.Contains("confound=none", sound);
+            session.Play("go outside", "walk 12");
             session.Fire("PhantomSteps", 60f);
             session.Play("walk 6 sprint", "hurt 5", "wait 7");
             string steps = session.Events("REACTION").Single(row => row[6].Contains("name=PhantomSteps"))[6];
+            // Walking speed over the 3 s before: 2.6 m/s.
+            Assert.InRange(float.Parse(Regex.Match(steps, @"v_b=([\d.]+)").Groups[1].Value), 2.4f, 2.8f);
             Assert.Contains("sprinted=1", steps);
             Assert.Contains("confound=damage", steps);
         }
