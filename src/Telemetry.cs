@@ -118,6 +118,9 @@ internal static class Telemetry
         dead = player.isPlayerDead;
         health = player.health;
 
+        // connectedPlayersAmount plus one, so the count includes the local player; 1 when there is
+        // no round.
+        players = StartOfRound.Instance != null ? StartOfRound.Instance.connectedPlayersAmount + 1 : 1;
         bool onMoon = SanityMeter.OnMoon;
         // Landing opens a day and leaving closes it; the tallies below only run between the two.
         if (onMoon && !wasOnMoon) StartDay();
@@ -136,9 +139,6 @@ internal static class Telemetry
         secondsOnMoon += dt;
         frames++;
         sampleFrames++;
-        // connectedPlayersAmount plus one, so the count includes the local player; 1 when there is
-        // no round.
-        players = StartOfRound.Instance != null ? StartOfRound.Instance.connectedPlayersAmount + 1 : 1;
         dayLevelTotal = LootRecovery.LevelTotal;
         dayLevelItems = LootRecovery.LevelItems;
         dayScrapSource = LootRecovery.CountSource;

@@ -17,13 +17,15 @@ namespace Sanity.Tests
         [Fact]
         public void TelemetryKeepsTheSessionASampleASecondAndTheDayWithItsTallies()
         {
+            // One teammate fewer than last time, so a stale count shows.
+            session.World.Round.connectedPlayersAmount = 1;
             string log = session.Play("land", "wait 5.2", "orbit", "wait 1");
             Assert.Matches(@"[\\/]Sanity_Telemetry[\\/]\d{4}-\d\d-\d\d_\d\d-\d\d-\d\d_Ava\.csv$", Telemetry.FilePath);
             Assert.StartsWith(Session.Root, Telemetry.FilePath);
             string[] file = File.ReadAllLines(Telemetry.FilePath);
             Assert.StartsWith("t,day,moon,kind,event,value,detail,sanity", file[0]);
             Assert.Matches(@"^0\.0,\d+,.*,E,SESSION,0,mod 0\.0\.1.*; mods 1 plugins: none watched", file[1]);
-            Assert.Single(session.Events("DAY_START"));
+            Assert.Equal("2", session.Events("DAY_START").Single()[31]);
             Assert.Equal(5, session.Events("").Count(row => row[3] == "S"));
             Assert.Single(session.Events("DAY_ELIGIBILITY"));
             string end = session.Events("DAY_END").Single()[6];
