@@ -39,7 +39,7 @@ namespace Example
                 ["walk"] = Walk, ["turn"] = Turn, ["look"] = Look, ["grab"] = Grab, ["drop"] = Drop, ["use"] = Use,
                 ["open"] = Open, ["pick"] = Pick, ["talk"] = Talk, ["hurt"] = Hurt, ["scare"] = Scare, ["die"] = Die,
                 ["revive"] = Revive, ["spawn"] = Spawn, ["sync"] = Sync, ["key"] = Key, ["action"] = PressAction,
-                ["click"] = Click, ["slide"] = Slide, ["config"] = Config, ["breaker"] = Breaker, ["prompt"] = Prompt,
+                ["click"] = Click, ["slide"] = Slide, ["config"] = Config, ["breaker"] = Breaker, ["doors"] = Doors, ["prompt"] = Prompt,
                 ["camera"] = CameraCommand, ["disconnect"] = Disconnect, ["show"] = Show, ["seed"] = Seed, ["quit"] = Quit,
             };
         }
@@ -467,6 +467,16 @@ namespace Example
         {
             World.Breaker.isPowerOn = Word(words, 0, "on or off").Equals("on", StringComparison.OrdinalIgnoreCase);
             Console.WriteLine("the facility's power is " + (World.Breaker.isPowerOn ? "on" : "off"));
+        }
+
+        // doors open|closed: the ship's door button.
+        private void Doors(string[] words)
+        {
+            string state = Word(words, 0, "open or closed").ToLowerInvariant();
+            if (state != "open" && state != "closed") throw new HostError("expected open or closed, not " + words[0]);
+            World.Round.hangarDoorsClosed = state == "closed";
+            Frames(1);
+            Console.WriteLine("the ship's doors are " + state);
         }
 
         // prompt off makes the game's interaction prompt fail to show.

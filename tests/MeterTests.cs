@@ -36,6 +36,13 @@ namespace Sanity.Tests
             Assert.True(SanityMeter.PartOutside > 0f);
             session.Play("time 20:00", "wait 1");
             Assert.True(SanityMeter.PartNight > 0f);
+            // In the ship the night counts only while the doors are open.
+            session.Play("go ship", "doors closed");
+            Assert.Equal(0f, SanityMeter.PartNight);
+            session.Play("doors open");
+            Assert.True(SanityMeter.PartNight > 0f);
+            Assert.Single(session.Events("DOORS_CLOSED"));
+            Assert.Single(session.Events("DOORS_OPENED"));
             session.Play("scare 0.8");
             Assert.True(SanityMeter.PartFear > 0f);
         }
