@@ -236,6 +236,23 @@ namespace Sanity.Tests
             Assert.StartsWith("Presence: Follow", SanityReadoutLine(followed));
         }
 
+        [Fact]
+        public void WhenUneasyThePresenceStalksFromOutOfSightAndKeepsItsDistanceWhileYouStandStill()
+        {
+            SanityMeter.Frozen = true;
+            session.Play("land", "go outside", "walk 30");
+            Assert.StartsWith("Fired Presence", session.Fire("Presence", 60f));
+            Assert.Contains(" Stalk for ", session.Events("PRESENCE").Single()[6]);
+            float nearest = float.MaxValue;
+            for (int i = 0; i < 80 && PresenceSymptom.Active; i++)
+            {
+                session.Play("wait 0.5");
+                nearest = Mathf.Min(nearest, Vector3.Distance(PresenceAt, session.World.Local.transform.position));
+            }
+            Assert.DoesNotContain("you turned toward it", session.Events("PRESENCE_EVENT").Select(row => row[6]));
+            Assert.True(nearest >= 5f, $"came within {nearest:F1} m");
+        }
+
         private static string SanityReadoutLine(string printed) =>
             printed.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("Presence:")) ?? "";
 

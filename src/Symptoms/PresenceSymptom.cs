@@ -646,9 +646,9 @@ internal sealed class PresenceSymptom : Symptom
                 return position + PhantomPlacement.Flat(position - you) * RelocateIfSeenWithin;
             default:
                 speed = running;
-                // Stalk circles: the bearing from the player turns 6° per second of game time, and
-                // the goal is kept 10 m out on that bearing.
-                Vector3 hand = Quaternion.AngleAxis(Time.time * 6f % 360f, Vector3.up) * PhantomPlacement.Flat(position - you);
+                // Stalk circles: the goal is kept 10 m out on its bearing from the player, turned
+                // on by this frame's share of 6° per second of game time.
+                Vector3 hand = Quaternion.AngleAxis(Time.deltaTime * 6f, Vector3.up) * PhantomPlacement.Flat(position - you);
                 // If it stands exactly above or below the player, the flattened direction is zero,
                 // so it takes the point behind the player's look instead.
                 if (hand == Vector3.zero) hand = -PhantomPlacement.LookDirection(player);
