@@ -295,6 +295,8 @@ internal static class Telemetry
         minFps = 9999f;
         sampleFrames = 0;
         sampleWalked = 0f;
+        sampleTurn = 0f;
+        sampleScans = sampleUses = 0;
         secondsOnMoon = 0f;
         // Without this, the first movement step of a day would measure from the last spot on the
         // previous moon.
