@@ -221,9 +221,9 @@ namespace Sanity.Symptoms
             Candidate pick = PickCandidate();
 
             float plausibility = Plausibility(pick);
-            // Random.value can return exactly 1, so with plausibility 1 a roll of 1 would fail;
-            // the comparison uses >= as written.
-            if (!SanityDirector.ConditionsIgnored && Random.value >= plausibility)
+            // Random.value can return exactly 1, so the comparison is strict: with plausibility 1
+            // a roll of 1 still passes, as in the candidate filter above.
+            if (!SanityDirector.ConditionsIgnored && Random.value > plausibility)
             {
                 LastFailure = Invariant(
                     $"{pick.Entry.Name} isn't believable at this time of day (passes {plausibility * 100f:F0}% of the time)");
