@@ -209,6 +209,9 @@ namespace Sanity.Symptoms
             string ended = "";
             bool clickedOff = false;
             var started = Time.time;
+            // The clicks set a pitch of their own on the walkie's source; its own pitch is put back
+            // for the death clip and when the transmission ends.
+            var pitch = walkie.thisAudio.pitch;
             try
             {
                 Click(walkie, walkie.startTransmissionSFX);
@@ -289,6 +292,7 @@ namespace Sanity.Symptoms
                 else if (ended == "" && content == Content.DeathStatic
                          && walkie.playerDieOnWalkieTalkieSFX != null)
                 {
+                    walkie.thisAudio.pitch = pitch;
                     walkie.thisAudio.PlayOneShot(walkie.playerDieOnWalkieTalkieSFX);
                     SanityDirector.Peak("death static");
                     if (instance != null) Chains.Trigger(instance, "death static");
@@ -308,6 +312,7 @@ namespace Sanity.Symptoms
             finally
             {
                 playing = false;
+                if (walkie != null && walkie.thisAudio != null) walkie.thisAudio.pitch = pitch;
                 var duration = Time.time - started;
                 Telemetry.Event("PHANTOM_WALKIE_END", duration,
                     FormattableString.Invariant($"{ended}{(clickedOff ? "" : " (no release click)")} after {duration:F1}s"));
@@ -371,7 +376,7 @@ namespace Sanity.Symptoms
             var clip = clips[UnityEngine.Random.Range(0, clips.Length)];
             if (clip == null || walkie.thisAudio == null)
                 return;
-            // Pitch is a property of the AudioSource and stays set for later sounds on thisAudio.
+            // Pitch is a property of the AudioSource; Transmit puts the walkie's own back.
             walkie.thisAudio.pitch = UnityEngine.Random.Range(ClickMinPitch, ClickMaxPitch);
             walkie.thisAudio.PlayOneShot(clip, UnityEngine.Random.Range(ClickMinVolume, ClickMaxVolume));
         }
