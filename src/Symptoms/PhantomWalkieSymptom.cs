@@ -70,6 +70,7 @@ namespace Sanity.Symptoms
         private static bool playing;
         private static PhantomWalkieSymptom instance;
         private readonly List<GameNetcodeStuff.PlayerControllerB> senders = new List<GameNetcodeStuff.PlayerControllerB>();
+        private readonly List<GameNetcodeStuff.PlayerControllerB> counted = new List<GameNetcodeStuff.PlayerControllerB>();
         private readonly List<KeyValuePair<MonsterEntry, EnemyAI>> monsters = new List<KeyValuePair<MonsterEntry, EnemyAI>>();
         /// <summary>
         /// Cleared by ResetDay, limiting death static to once per day.
@@ -424,6 +425,7 @@ namespace Sanity.Symptoms
         private int FindSenders(GameNetcodeStuff.PlayerControllerB player, StartOfRound startOfRound)
         {
             senders.Clear();
+            counted.Clear();
             var spotted = 0;
             foreach (var walkie in WalkieTalkie.allWalkieTalkies)
             {
@@ -431,13 +433,13 @@ namespace Sanity.Symptoms
                 // The player's own walkie, dead players and uncontrolled slots never count.
                 if (holder == null || holder == player || !holder.isPlayerControlled || holder.isPlayerDead)
                     continue;
-                // One holder with several powered walkies is collected once among out-of-sight
-                // senders.
+                // One holder with several powered walkies is counted once, in sight or not.
                 var already = false;
-                foreach (var other in senders)
+                foreach (var other in counted)
                     already |= other == holder;
                 if (already)
                     continue;
+                counted.Add(holder);
                 spotted++;
                 // Aims about 1.4 m up, roughly chest to head height, so floor clutter doesn't hide
                 // a standing player.
