@@ -161,7 +161,7 @@ internal static class Telemetry
         // interact key since the last S row.
         if (InputWatch.Pressed("PingScan")) sampleScans++;
         if (InputWatch.Pressed("Interact")) sampleUses++;
-        position = ((Component)player).transform.position;
+        position = player.transform.position;
         yawNow = yaw;
         talkingNow = player.speakingToWalkieTalkie;
         lightNow = Reactions.LightOn(player);
@@ -274,8 +274,8 @@ internal static class Telemetry
     {
         // Days are numbered per session, starting at 1.
         day++;
-        var sor = StartOfRound.Instance;
-        moon = sor != null && sor.currentLevel != null ? sor.currentLevel.PlanetName : "?";
+        var round = StartOfRound.Instance;
+        moon = round != null && round.currentLevel != null ? round.currentLevel.PlanetName : "?";
         // The interior may not be generated yet when we land; Tick retries
         // while it still reads "?".
         interior = InteriorName();
@@ -325,9 +325,9 @@ internal static class Telemetry
         // The invalid value forces one DAY_PHASE event on the first Tick of the day.
         prevDayMode = (DayMode)(-1);
 
-        var rm = RoundManager.Instance;
-        string lights = rm != null && rm.allPoweredLights != null && rm.allPoweredLightsAnimators != null
-            ? FormattableString.Invariant($"{rm.allPoweredLights.Count}/{rm.allPoweredLightsAnimators.Count}")
+        var roundManager = RoundManager.Instance;
+        string lights = roundManager != null && roundManager.allPoweredLights != null && roundManager.allPoweredLightsAnimators != null
+            ? FormattableString.Invariant($"{roundManager.allPoweredLights.Count}/{roundManager.allPoweredLightsAnimators.Count}")
             : "?";
         Event("DAY_START", day,
             FormattableString.Invariant($"{moon} weather {Weather.Summary} interior {interior} players {SanityMeter.PlayersAtStart} lobby x{SanityMeter.LobbyMultiplier} lights {lights}"));
@@ -357,16 +357,16 @@ internal static class Telemetry
     // delivery or as a teammate's.
     internal static void ScrapIntoShip(PlayerControllerB carrier, GrabbableObject item)
     {
-        var rm = RoundManager.Instance;
+        var roundManager = RoundManager.Instance;
         // Only scrap worth more than 0 that is new this round counts as a delivery.
         if (item.itemProperties == null || !item.itemProperties.isScrap || item.scrapValue <= 0 ||
             item.scrapPersistedThroughRounds) return; // kept from earlier rounds, not part of today's take
         // An item already in the ship's dropped list would be counted twice.
-        if (rm == null || rm.scrapDroppedInShip.Contains(item)) return; // already counted in the ship
+        if (roundManager == null || roundManager.scrapDroppedInShip.Contains(item)) return; // already counted in the ship
         // Only deliveries made while on the moon count.
         if (!SanityMeter.OnMoon) return;
-        var gnm = GameNetworkManager.Instance;
-        bool mine = gnm != null && carrier == gnm.localPlayerController;
+        var net = GameNetworkManager.Instance;
+        bool mine = net != null && carrier == net.localPlayerController;
         string name = item.itemProperties.itemName;
         if (mine)
             Event("DEPOSIT", item.scrapValue,
@@ -381,7 +381,7 @@ internal static class Telemetry
     // are treated as 0.
     private static void TrackMovement(PlayerControllerB player, float dt)
     {
-        Vector3 pos = ((Component)player).transform.position;
+        Vector3 pos = player.transform.position;
         if (hasLastPosition)
         {
             Vector3 delta = pos - lastPosition;
@@ -444,12 +444,12 @@ internal static class Telemetry
     {
         try
         {
-            var rm = RoundManager.Instance;
-            if (rm == null || rm.dungeonFlowTypes == null ||
-                rm.currentDungeonType < 0 || rm.currentDungeonType >= rm.dungeonFlowTypes.Length)
+            var roundManager = RoundManager.Instance;
+            if (roundManager == null || roundManager.dungeonFlowTypes == null ||
+                roundManager.currentDungeonType < 0 || roundManager.currentDungeonType >= roundManager.dungeonFlowTypes.Length)
                 return "?";
             // The current entry's dungeonFlow field names the interior; read by reflection.
-            var entry = rm.dungeonFlowTypes[rm.currentDungeonType];
+            var entry = roundManager.dungeonFlowTypes[roundManager.currentDungeonType];
             // Read by reflection and returning "?" on any failure, so a change in the entry's
             // shape only leaves interior unknown.
             var field = entry.GetType().GetField("dungeonFlow");
@@ -559,8 +559,8 @@ internal static class Telemetry
 
     private static DayMode CurrentDayMode()
     {
-        var tod = TimeOfDay.Instance;
-        return tod != null ? tod.dayMode : (DayMode)(-1);
+        var time = TimeOfDay.Instance;
+        return time != null ? time.dayMode : (DayMode)(-1);
     }
 
     // ---- writing -------------------------------------------------------------
