@@ -115,8 +115,8 @@ namespace Sanity.Symptoms
                 // One roll per day: about 55 of 100 days allow the lie at all.
                 allowedToday = UnityEngine.Random.value < DailyChance;
                 landedAt = Time.time;
-                TimeOfDay empty = TimeOfDay.Instance;
-                landedFraction = empty != null ? empty.normalizedTimeOfDay : 0f;
+                TimeOfDay timeOfDay = TimeOfDay.Instance;
+                landedFraction = timeOfDay != null ? timeOfDay.normalizedTimeOfDay : 0f;
             }
             else if (Time.time - landedAt < 30f)
             {
@@ -149,10 +149,10 @@ namespace Sanity.Symptoms
             }
 
             if (!lying) return;
-            TimeOfDay timeOfDay2 = TimeOfDay.Instance;
+            TimeOfDay time = TimeOfDay.Instance;
             float t = Time.time - lieStarted;
             // The lie ends at once on death, leaving the moon, going back inside, or after 8.5 s.
-            string why = timeOfDay2 == null ? "no clock" : player.isPlayerDead ? "died"
+            string why = time == null ? "no clock" : player.isPlayerDead ? "died"
                        : !SanityMeter.OnMoon ? "left the moon" : player.isInsideFactory ? "went back inside"
                        : t >= FakeSeconds + SlideSeconds ? "finished" : "";
             if (why.Length > 0) { EndLie(why); return; }
@@ -161,7 +161,7 @@ namespace Sanity.Symptoms
             // 7.75 s half the offset shows.
             ShownOffset = t <= FakeSeconds ? lieOffset : lieOffset * (1f - (t - FakeSeconds) / SlideSeconds);
             // Redraw the clock while it slides back.
-            if (t > FakeSeconds && timeOfDay2 != null) timeOfDay2.RefreshClockUI();
+            if (t > FakeSeconds && time != null) time.RefreshClockUI();
         }
 
         protected override void StopShowing(string why)
@@ -184,8 +184,8 @@ namespace Sanity.Symptoms
         {
             lying = false;
             ShownOffset = 0f;
-            TimeOfDay timeOfDay2 = TimeOfDay.Instance;
-            if (timeOfDay2 != null && HUDManager.Instance != null) timeOfDay2.RefreshClockUI();
+            TimeOfDay timeOfDay = TimeOfDay.Instance;
+            if (timeOfDay != null && HUDManager.Instance != null) timeOfDay.RefreshClockUI();
             float duration = Time.time - lieStarted;
             Telemetry.Event("LOST_TIME_END", duration, FormattableString.Invariant($"{ended} after {duration:F1}s"));
         }
@@ -198,9 +198,9 @@ namespace Sanity.Symptoms
             // at any hour.
             float perSecond = timeOfDay.totalTime > 0f ? 1f / timeOfDay.totalTime : 0f;
             if (perSecond <= 0f) return 0f;                                // clock stopped, lie anytime
-            // Uses FakeSeconds, 7, as a count of game hours: 7 hours into a 16-hour day is a
+            // The earliest hour counted from the clock's start: 7 hours into a 16-hour day is a
             // fraction of 0.4375, i.e. 13:00 from a 6:00 start.
-            float want = FakeSeconds / Mathf.Max(1f, timeOfDay.numberOfHours);   // in day fractions
+            float want = (EarliestHour - ClockStartHour) / Mathf.Max(1f, timeOfDay.numberOfHours);   // in day fractions
             float toReach = Mathf.Max(0f, want - landedFraction) / perSecond;     // from where we landed
             // Subtracts the real time since landing, so the wait counts down and goes negative
             // once due.
