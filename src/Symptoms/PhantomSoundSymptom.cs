@@ -41,7 +41,6 @@ namespace Sanity.Symptoms
             example = null;
             voice = null;
             clips = null;
-            PhantomSoundSymptom instance = PhantomSoundSymptom.instance;
             StartOfRound round = StartOfRound.Instance;
             if (instance == null || round == null || round.currentLevel == null || RoundManager.Instance == null)
             {
@@ -102,7 +101,6 @@ namespace Sanity.Symptoms
         {
             what = "none";
             attacker = null;
-            PhantomSoundSymptom instance = PhantomSoundSymptom.instance;
             StartOfRound round = StartOfRound.Instance;
             if (instance == null || round == null || round.currentLevel == null || RoundManager.Instance == null
                 || PhantomAudio.IsPlaying)
@@ -174,10 +172,7 @@ namespace Sanity.Symptoms
         internal override SanityTier MinTier => SanityTier.Uneasy;
         internal override float BaseWeight => 0.6f;
 
-        /// <summary>
-        /// Reuses the misdirection angle constant, so recovery is 90 seconds.
-        /// </summary>
-        internal override float RecoverySeconds => MisdirectionMinAngle;
+        internal override float RecoverySeconds => 90f;
 
         internal override string CantPlayReason(PlayerControllerB player)
         {
