@@ -428,16 +428,16 @@ internal sealed class PhantomStepsSymptom : Symptom
                         distance + UnityEngine.Random.Range(-FollowDrift, FollowDrift),
                         FollowMinDistance, FollowMaxDistance);
 
-                    int pos;
+                    int surface;
                     Vector3 where;
                     // A step whose trail point is missing or too close in a straight line is
                     // dropped, but its queue slot is still used, so played can lag behind the
                     // steps you took.
-                    if (TryTrailPoint(player.transform.position, distance, out where, out pos)
+                    if (TryTrailPoint(player.transform.position, distance, out where, out surface)
                         && PhantomPlacement.FlatDistance(player.transform.position, where) >= FollowMinStraight)
                     {
                         heard = where + Vector3.up * StepHeight;
-                        PlayStep(source, heard, pos, sprint);
+                        PlayStep(source, heard, surface, sprint);
                         played++;
                     }
                 }
@@ -494,7 +494,7 @@ internal sealed class PhantomStepsSymptom : Symptom
                 played++;
 
                 float wait = i < steps - 1
-                    ? gap + UnityEngine.Random.Range(-0.03f, 0.03f)
+                    ? gap + UnityEngine.Random.Range(-SprintJitter, SprintJitter)
                     : 0f;
 
                 for (float elapsed = 0f; elapsed < wait && ended.Length == 0; elapsed += Time.deltaTime)
@@ -638,7 +638,7 @@ internal sealed class PhantomStepsSymptom : Symptom
                 var spot = start + side * (spacing * i);
                 // The snap radius reuses RushMinEnd (1.5 m); a step with no navmesh within it
                 // keeps its raw position.
-                if (NavMesh.SamplePosition(spot, out var hit, RushMinEnd, -1))
+                if (NavMesh.SamplePosition(spot, out var hit, RushMinEnd, NavMesh.AllAreas))
                     spot = hit.position;
                 pass[i] = spot + Vector3.up * StepHeight;
             }
@@ -688,7 +688,7 @@ internal sealed class PhantomStepsSymptom : Symptom
         var point = player.transform.position + direction * distance;
 
         // Off the navmesh, for example over a drop, the raw point is used unsnapped.
-        if (NavMesh.SamplePosition(point, out var hit, RushMinEnd, -1))
+        if (NavMesh.SamplePosition(point, out var hit, RushMinEnd, NavMesh.AllAreas))
             point = hit.position;
 
         return point + Vector3.up * StepHeight;
