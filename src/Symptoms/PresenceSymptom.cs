@@ -186,8 +186,8 @@ internal sealed class PresenceSymptom : Symptom
         if (maskExample != null)
         {
             MonsterEntry attacker = MonsterSoundCatalog.Find(MonsterSoundCatalog.Attackers, maskExample);
-            AudioClip[] moon = attacker != null && attacker.Sounds.Length > 0 ? attacker.Sounds[0].Clips(maskExample) : null;
-            if (attacker != null && moon != null && moon.Length > 0) { maskVoice = attacker.Sounds[0]; maskClips = moon; }
+            AudioClip[] attackClips = attacker != null && attacker.Sounds.Length > 0 ? attacker.Sounds[0].Clips(maskExample) : null;
+            if (attacker != null && attackClips != null && attackClips.Length > 0) { maskVoice = attacker.Sounds[0]; maskClips = attackClips; }
         }
 
         // The steps the player would hear: the mask's footsteps entry, else the
@@ -502,7 +502,7 @@ internal sealed class PresenceSymptom : Symptom
         }
 
         float travelled = speed * Time.deltaTime;
-        float cells = 0f;
+        float moved = 0f;
         // Consumes this frame's distance across as many corners as it reaches; when the last
         // corner is reached, the rest is dropped.
         while (travelled > 0f && corner < corners.Length)
@@ -513,20 +513,20 @@ internal sealed class PresenceSymptom : Symptom
             {
                 position = target;
                 travelled -= remaining;
-                cells += remaining;
+                moved += remaining;
                 corner++;
             }
             else
             {
                 position = Vector3.MoveTowards(position, target, travelled);
-                cells += travelled;
+                moved += travelled;
                 travelled = 0f;
             }
         }
 
         bool running = speed >= RunSpeed;
         // The step timers only run on frames where it actually moved.
-        if (cells <= 0f || feet == null) return;
+        if (moved <= 0f || feet == null) return;
 
         bool stepped = false;
         if (maskSteps != null && maskStepClips != null)
@@ -627,17 +627,17 @@ internal sealed class PresenceSymptom : Symptom
         {
             case Phase.Follow:
                 // Always 6.5 m, the midpoint of 5 and 8.
-                float runBack = Mathf.Lerp(5f, 8f, 0.5f);
+                float trailDistance = Mathf.Lerp(5f, 8f, 0.5f);
                 // In Follow it stops when the player is nearly still and within 8.5 m, matches the
                 // player's pace otherwise, and beyond 9 m catches up at 1.3 times its own pace.
                 speed = playerSpeed < 0.5f && distance <= 8.5f ? 0f
                       : Mathf.Max(playerSpeed, distance > 9f ? running * 1.3f : 0f);
-                return PhantomStepsSymptom.TryTrailPoint(you, runBack, out Vector3 trail, out _)
+                return PhantomStepsSymptom.TryTrailPoint(you, trailDistance, out Vector3 trail, out _)
                     ? trail : position;
             case Phase.CloseIn:
-                // Closing in is always at least 1.4 times its pace (VoiceLoudness is reused as the
-                // factor) and 1.2 times the player's measured speed.
-                speed = Mathf.Max(playerSpeed * 1.2f, running * VoiceLoudness);
+                // Closing in is always at least 1.4 times its pace and 1.2 times the player's
+                // measured speed.
+                speed = Mathf.Max(playerSpeed * 1.2f, running * 1.4f);
                 return you;
             case Phase.Withdraw:
                 speed = running;
@@ -648,11 +648,11 @@ internal sealed class PresenceSymptom : Symptom
                 speed = running;
                 // Stalk circles: the goal is kept 10 m out on its bearing from the player, turned
                 // on by this frame's share of 6° per second of game time.
-                Vector3 hand = Quaternion.AngleAxis(Time.deltaTime * 6f, Vector3.up) * PhantomPlacement.Flat(position - you);
+                Vector3 bearing = Quaternion.AngleAxis(Time.deltaTime * 6f, Vector3.up) * PhantomPlacement.Flat(position - you);
                 // If it stands exactly above or below the player, the flattened direction is zero,
                 // so it takes the point behind the player's look instead.
-                if (hand == Vector3.zero) hand = -PhantomPlacement.LookDirection(player);
-                return you + hand * 10f;
+                if (bearing == Vector3.zero) bearing = -PhantomPlacement.LookDirection(player);
+                return you + bearing * 10f;
         }
     }
 
