@@ -204,9 +204,9 @@ namespace Sanity.Symptoms
             float distance = Vector3.Distance(player.transform.position,
                                               door.transform.position);
             Vector3 away = PhantomPlacement.Flat(door.transform.position - player.transform.position);
-            // The point is pushed past the door away from the player; DropLoudness (1.5) doubles
-            // as the metres here, e.g. a door 3 m ahead gives a point 4.5 m ahead.
-            Chains.Trigger(this, "shown", door.transform.position + away * DropLoudness, away);
+            // The point is pushed 1.5 m past the door away from the player, e.g. a door 3 m ahead
+            // gives a point 4.5 m ahead.
+            Chains.Trigger(this, "shown", door.transform.position + away * 1.5f, away);
             Telemetry.Event("FAKE_DOOR", distance, FormattableString.Invariant(
                 $"{door.gameObject.name} {distance:F1}m shows \"{LockedText(player)}\"{(ShownGroup.Count > 1 ? " (double door)" : "")} holding {HeldName(player)}, {(touched != null ? "bumped into" : "looked at")}, {closedDoors} doors were pre-locked"));
             return true;
