@@ -129,7 +129,7 @@ namespace Sanity
             if (breakingSeconds < BounceAfterSeconds) return false;
 
             // Kept for the log, since the counter is cleared before the event is written.
-            var heldStense = breakingSeconds;
+            var heldBreakingSeconds = breakingSeconds;
             breakingSeconds = 0f;
             // The relief lifts the meter to the bounce target and never lowers it if already
             // above.
@@ -138,7 +138,7 @@ namespace Sanity
             BouncesToday++;
             SanityDirector.Relax(RelaxSeconds, "bounce");
             Telemetry.Event("BOUNCE", applied,
-                FormattableString.Invariant($"after {heldStense:F0}s in Breaking +{applied:F1}, drains x{ResilienceDrain} for {ResilienceSeconds:F0}s"));
+                FormattableString.Invariant($"after {heldBreakingSeconds:F0}s in Breaking +{applied:F1}, drains x{ResilienceDrain} for {ResilienceSeconds:F0}s"));
             return true;
         }
 
