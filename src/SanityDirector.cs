@@ -453,10 +453,10 @@ internal static class SanityDirector
     quietSeconds = 0f;
 
     // An armed symptom isn't a symptom having happened: the player sees nothing yet.
-    if (symptom is ArmedSymptom)
+    if (symptom is ArmedSymptom armed)
     {
       LastSymptom = symptom.Name + " (armed)";
-      Telemetry.Event("SYMPTOM_ARMED", (int)tier, $"{symptom.Name}{from}: waits for {((ArmedSymptom)symptom).Waits}");
+      Telemetry.Event("SYMPTOM_ARMED", (int)tier, $"{symptom.Name}{from}: waits for {armed.Waits}");
       return true;
     }
 
