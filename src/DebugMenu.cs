@@ -7,8 +7,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Cursor = UnityEngine.Cursor;
 using FileInfo = System.IO.FileInfo;
-using GC = UnityEngine.GUILayout;
-using GO = UnityEngine.GUILayoutOption;
 using GUI = UnityEngine.GUI;
 using GameObject = UnityEngine.GameObject;
 using Mathf = UnityEngine.Mathf;
@@ -151,8 +149,8 @@ namespace Sanity
         {
             string relax = SanityDirector.Relaxing ? string.Format(CultureInfo.InvariantCulture, ", RELAX {0:F0}s", SanityDirector.RelaxLeft) : "";
             nowLines.Add("#Director");
-            nowLines.Add(string.Format(CultureInfo.InvariantCulture, "chance {0:F3}/s, wave {1}, mood {2}{3}",
-                SanityDirector.ChancePerSecond, Waves.High ? "high x1.6" : "low x0.4", DayMood.Name, relax));
+            nowLines.Add(string.Format(CultureInfo.InvariantCulture, "chance {0:F3}/s, wave {1} x{2}, mood {3}{4}",
+                SanityDirector.ChancePerSecond, Waves.High ? "high" : "low", Waves.Multiplier, DayMood.Name, relax));
             nowLines.Add(string.Format(CultureInfo.InvariantCulture, "last: {0}, {1} since something showed, quiet {2:F0}s",
                 SanityDirector.LastSymptom, Ago(SanityDirector.SecondsSinceVisible), SanityDirector.QuietSeconds));
             string pending = Chains.PendingSummary;
@@ -273,7 +271,7 @@ namespace Sanity
             window.width = Width;
             window.height = Height;
             // The instance id keeps the window id stable and distinct from other IMGUI windows.
-            window = GC.Window(GetInstanceID(), window, DrawWindow, "Sanity debug  (F7 closes)", GC.Width(Width), GC.Height(Height));
+            window = GUILayout.Window(GetInstanceID(), window, DrawWindow, "Sanity debug  (F7 closes)", GUILayout.Width(Width), GUILayout.Height(Height));
         }
 
         void DrawWindow(int id)
@@ -282,11 +280,11 @@ namespace Sanity
             var text = small;
             string flags = (SanityMeter.Frozen ? " FROZEN" : "") + (SanityDirector.Paused ? " PAUSED" : "") +
                            (SanityDirector.IgnoreConditions ? " NO-CHECKS" : "") + (SanityDirector.ChainsAlways ? " CHAINS-ALWAYS" : "");
-            GC.Label(string.Format(CultureInfo.InvariantCulture, "Sanity {0:F1} {1}   {2:+0.00;-0.00}/s   fear {3:F2}{4}",
+            GUILayout.Label(string.Format(CultureInfo.InvariantCulture, "Sanity {0:F1} {1}   {2:+0.00;-0.00}/s   fear {3:F2}{4}",
                 SanityMeter.Value, SanityMeter.Tier, SanityMeter.Rate, SanityMeter.Fear, flags), heading);
 
-            tab = GC.Toolbar(tab, Tabs);
-            scroll = GC.BeginScrollView(scroll, GC.Height(420f));
+            tab = GUILayout.Toolbar(tab, Tabs);
+            scroll = GUILayout.BeginScrollView(scroll, GUILayout.Height(420f));
             switch (tab)
             {
                 case 0: DrawNow(text); break;
@@ -294,12 +292,12 @@ namespace Sanity
                 case 2: DrawLog(text); break;
                 default: DrawTools(text); break;
             }
-            GC.EndScrollView();
+            GUILayout.EndScrollView();
 
             // A hovered control's tooltip replaces the last action message until the mouse moves
             // off.
             string note = GUI.tooltip.Length > 0 ? GUI.tooltip : message;
-            GC.Label(note, text, GC.Height(34f));
+            GUILayout.Label(note, text, GUILayout.Height(34f));
             // Called last so the controls above take their clicks before the window claims the
             // drag.
             GUI.DragWindow();
@@ -309,27 +307,27 @@ namespace Sanity
         {
             foreach (string line in nowLines)
                 if (line.StartsWith("#"))
-                    GC.Label(line.Substring(1), heading);
+                    GUILayout.Label(line.Substring(1), heading);
                 else
-                    GC.Label(line, text);
+                    GUILayout.Label(line, text);
         }
 
         void DrawSymptoms(GameNetcodeStuff.PlayerControllerB player, GUIStyle text)
         {
-            GC.BeginHorizontal();
-            GC.Label("Fire at:", text, GC.Width(48f));
-            strength = GC.Toolbar(strength, StrengthNames);
-            GC.EndHorizontal();
-            GC.Label("Tick = allowed naturally (saved). Button = fire / arm now. Hover a line for all of it.", text);
+            GUILayout.BeginHorizontal();
+            GUILayout.Label("Fire at:", text, GUILayout.Width(48f));
+            strength = GUILayout.Toolbar(strength, StrengthNames);
+            GUILayout.EndHorizontal();
+            GUILayout.Label("Tick = allowed naturally (saved). Button = fire / arm now. Hover a line for all of it.", text);
             var symptoms = SanityDirector.Symptoms;
             for (int i = 0; i < symptoms.Count; i++)
             {
                 var symptom = symptoms[i];
-                GC.BeginHorizontal();
+                GUILayout.BeginHorizontal();
                 if (symptom.EnabledEntry != null)
                 {
                     bool was = symptom.EnabledEntry.Value;
-                    bool on = GC.Toggle(was, "", GC.Width(16f));
+                    bool on = GUILayout.Toggle(was, "", GUILayout.Width(16f));
                     if (on != was)
                     {
                         symptom.EnabledEntry.Value = on;
@@ -337,25 +335,25 @@ namespace Sanity
                         statusTimer = 0f;       // refresh now
                     }
                 }
-                if (GC.Button(symptom.Name, GC.Width(112f)))
+                if (GUILayout.Button(symptom.Name, GUILayout.Width(112f)))
                 {
                     message = player == null ? "Not in a game." : SanityDirector.DebugFire(player, symptom, StrengthTier());
                     statusTimer = 0f;           // a started symptom shows "running" right away
                 }
                 string status = i < statuses.Length ? statuses[i] : "";
                 // Shows the short line; the tooltip holds the full status, including recovery.
-                GC.Label(new GUIContent(i < statusesShort.Length ? statusesShort[i] : "", symptom.Name + ": " + status), text);
-                GC.EndHorizontal();
+                GUILayout.Label(new GUIContent(i < statusesShort.Length ? statusesShort[i] : "", symptom.Name + ": " + status), text);
+                GUILayout.EndHorizontal();
             }
         }
 
         void DrawLog(GUIStyle text)
         {
-            GC.BeginHorizontal();
-            logFilter = GC.Toolbar(logFilter, LogFilters);
-            if (GC.Button("Clear", GC.Width(48f)))
+            GUILayout.BeginHorizontal();
+            logFilter = GUILayout.Toolbar(logFilter, LogFilters);
+            if (GUILayout.Button("Clear", GUILayout.Width(48f)))
                 DebugLog.Clear();
-            GC.EndHorizontal();
+            GUILayout.EndHorizontal();
             string kind = LogKinds[logFilter];
             var entries = DebugLog.All;
             int shown = 0;
@@ -367,12 +365,12 @@ namespace Sanity
                 // matches everything.
                 if (kind.Length > 0 && entry.Kind != kind && !(kind == "symptom" && entry.Kind == "chain"))
                     continue;
-                GC.Label(string.Format(CultureInfo.InvariantCulture, "{0,5} {1,-2} {2}", Ago(Time.time - entry.At), entry.Mark, entry.Text), text);
+                GUILayout.Label(string.Format(CultureInfo.InvariantCulture, "{0,5} {1,-2} {2}", Ago(Time.time - entry.At), entry.Mark, entry.Text), text);
                 shown++;
             }
             if (shown == 0)
-                GC.Label("Nothing yet.", text);
-            GC.Label("> played   + armed   -> chained follow-up   x dropped/failed   . detail   ! problem", text);
+                GUILayout.Label("Nothing yet.", text);
+            GUILayout.Label("> played   + armed   -> chained follow-up   x dropped/failed   . detail   ! problem", text);
         }
 
         ///<summary>Meter tools and config display toggles</summary>
@@ -382,41 +380,41 @@ namespace Sanity
         ///</remarks>
         void DrawTools(GUIStyle text)
         {
-            GC.Label("Set sanity", heading);
-            GC.BeginHorizontal();
+            GUILayout.Label("Set sanity", heading);
+            GUILayout.BeginHorizontal();
             foreach (float preset in SanityPresets)
-                if (GC.Button(preset.ToString("0")))
+                if (GUILayout.Button(preset.ToString("0")))
                     message = SanityMeter.DebugSetSanity(preset);
-            GC.EndHorizontal();
+            GUILayout.EndHorizontal();
 
-            GC.Label("Tests", heading);
+            GUILayout.Label("Tests", heading);
             Toggle(ref SanityMeter.Frozen, "Freeze sanity", "sanity frozen", "sanity unfrozen");
             Toggle(ref SanityDirector.Paused, "Pause natural symptoms", "director paused", "director resumed");
             Toggle(ref SanityDirector.IgnoreGapsNatural, "Ignore gaps: natural rolls (recovery check, fear gap)", "gaps ignored (natural)", "gaps restored (natural)");
             Toggle(ref SanityDirector.IgnoreGapsForced, "Ignore gaps: F8 and buttons", "gaps ignored (forced)", "gaps restored (forced)");
             Toggle(ref SanityDirector.IgnoreConditions, "Ignore conditions: F8 and buttons skip every check (may look wrong)", "conditions ignored (forced)", "conditions restored (forced)");
             Toggle(ref SanityDirector.ChainsAlways, "Chains always follow (every link rolls in)", "chains always", "chains by chance");
-            GC.Label("Armed from a button: no 5 s gap or relax wait (tier still applies unless Ignore conditions).", text);
+            GUILayout.Label("Armed from a button: no 5 s gap or relax wait (tier still applies unless Ignore conditions).", text);
 
-            GC.Label("Display", heading);
+            GUILayout.Label("Display", heading);
             ConfigToggle(Plugin.ShowReadout, "On-screen readout");
             ConfigToggle(Plugin.ShowPresence, "Show the Presence (a red ball)");
             if (PhantomAudio.Loudness != null)
             {
-                GC.BeginHorizontal();
-                GC.Label(string.Format(CultureInfo.InvariantCulture, "Phantom loudness {0:0.00}", PhantomAudio.Loudness.Value), text, GC.Width(150f));
-                float value = GC.HorizontalSlider(PhantomAudio.Loudness.Value, 0.25f, 4f);
+                GUILayout.BeginHorizontal();
+                GUILayout.Label(string.Format(CultureInfo.InvariantCulture, "Phantom loudness {0:0.00}", PhantomAudio.Loudness.Value), text, GUILayout.Width(150f));
+                float value = GUILayout.HorizontalSlider(PhantomAudio.Loudness.Value, 0.25f, 4f);
                 // Only moves of about 0.05 or more are written, then rounded to 0.1. This avoids a
                 // config write for every tiny drag.
                 if (Mathf.Abs(value - PhantomAudio.Loudness.Value) > 0.049f)
                     PhantomAudio.Loudness.Value = Mathf.Round(value * 10f) / 10f;   // snap to steps of 0.1
-                GC.EndHorizontal();
+                GUILayout.EndHorizontal();
             }
         }
 
         static void Toggle(ref bool value, string label, string on, string off)
         {
-            bool now = GC.Toggle(value, " " + label);
+            bool now = GUILayout.Toggle(value, " " + label);
             if (now != value)
             {
                 // Writes through the ref into the static switch itself. Telemetry records 1 for on
@@ -428,7 +426,7 @@ namespace Sanity
 
         static void ConfigToggle(BepInEx.Configuration.ConfigEntry<bool> entry, string label)
         {
-            bool now = GC.Toggle(entry.Value, " " + label);
+            bool now = GUILayout.Toggle(entry.Value, " " + label);
             if (now != entry.Value)
                 entry.Value = now;
         }
