@@ -289,7 +289,7 @@ namespace Sanity
             // Totals over the 3 s after window are divided by 3 to match the per-second before
             // values.
             Text.Append(FormattableString.Invariant(
-                    $" yaw_b={probe.YawBefore:F0} yaw_a={probe.YawAfter / 3f:F0} v_b={probe.SpeedBefore:F1} v_a={probe.DistAfter / 3f:F1}"))
+                    $" yaw_b={probe.YawBefore:F0} yaw_a={probe.YawAfter / AfterSeconds:F0} v_b={probe.SpeedBefore:F1} v_a={probe.DistAfter / AfterSeconds:F1}"))
                 .Append(FormattableString.Invariant(
                     $" stopped={(probe.Stopped ? 1 : 0)} sprinted={(probe.Sprinted ? 1 : 0)} scan={(probe.Scan ? 1 : 0)} use={(probe.Use ? 1 : 0)} walkie={(probe.Walkie ? 1 : 0)}"))
                 .Append(' ').Append(probe.Context)
