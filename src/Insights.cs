@@ -192,9 +192,9 @@ namespace Sanity
             if (Time.time >= nextLightScan && within)
             {
                 nextLightScan = Time.time + 0.5f;
-                var rounds = RoundManager.Instance;
-                bool present = rounds != null && FlickerSymptom.FacilityHasPower(rounds) &&
-                               FlickerSymptom.NearestVisibleLight(player, rounds, out _) >= 0f;
+                var roundManager = RoundManager.Instance;
+                bool present = roundManager != null && FlickerSymptom.FacilityHasPower(roundManager) &&
+                               FlickerSymptom.NearestVisibleLight(player, roundManager, out _) >= 0f;
 
                 // Entering the view of a light that's already alight is one glance, not many.
                 if (present && !lookingAtLight) { lightLooks++; LightByTier[tier]++; }

@@ -323,10 +323,10 @@ namespace Sanity
             if (item == null || item.itemProperties == null || !item.itemProperties.isScrap || item.scrapValue <= 0) return false;
             if (item.scrapPersistedThroughRounds || item.isInShipRoom || InShip(item, startOfRound)) return false;
 
-            var rounds = RoundManager.Instance;
+            var roundManager = RoundManager.Instance;
             // Items dropped in the ship during this round are excluded even if they were later
             // carried back out.
-            return rounds == null || !rounds.scrapDroppedInShip.Contains(item);
+            return roundManager == null || !roundManager.scrapDroppedInShip.Contains(item);
         }
 
         private static bool InShip(GrabbableObject item, StartOfRound startOfRound)

@@ -365,13 +365,13 @@ namespace Sanity.Symptoms
 
         internal static void NoteEcho(PlayerControllerB player)
         {
-            RoundManager round = RoundManager.Instance;
-            if (round == null || round.SpawnedEnemies == null) { return; }
+            RoundManager roundManager = RoundManager.Instance;
+            if (roundManager == null || roundManager.SpawnedEnemies == null) { return; }
 
             EnemyAI nearest = null;
             // Starting at EchoRadius means only monsters closer than 30 m can be noted.
             float nearestDistance = EchoRadius;
-            foreach (EnemyAI enemy in round.SpawnedEnemies)
+            foreach (EnemyAI enemy in roundManager.SpawnedEnemies)
             {
                 // Enemies without a catalogue entry are skipped so the echo always has sounds to
                 // play.

@@ -729,9 +729,9 @@ internal sealed class PresenceSymptom : Symptom
         // lastFlicker is static and not reset per encounter, so the 25 s gap also holds across
         // encounters.
         if (!inside || flickers >= MaxFlickers || Time.time - lastFlicker < FlickerGap) return;
-        RoundManager rounds = RoundManager.Instance;
-        if (rounds == null || rounds.allPoweredLights == null) return;
-        foreach (Light light in rounds.allPoweredLights)
+        RoundManager roundManager = RoundManager.Instance;
+        if (roundManager == null || roundManager.allPoweredLights == null) return;
+        foreach (Light light in roundManager.allPoweredLights)
         {
             if (light == null || !light.gameObject.activeInHierarchy) continue;
             if (Vector3.Distance(light.transform.position, position) > FlickerRange) continue;

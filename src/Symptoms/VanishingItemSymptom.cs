@@ -177,9 +177,9 @@ internal sealed class VanishingItemSymptom : ArmedSymptom
     // A hive guarded by a spawned swarm is never taken.
     private static bool IsBeeHive(GrabbableObject item)
     {
-        RoundManager rm = RoundManager.Instance;
-        if (rm == null || rm.SpawnedEnemies == null) return false;
-        foreach (EnemyAI enemy in rm.SpawnedEnemies)
+        RoundManager roundManager = RoundManager.Instance;
+        if (roundManager == null || roundManager.SpawnedEnemies == null) return false;
+        foreach (EnemyAI enemy in roundManager.SpawnedEnemies)
         {
             if (enemy is RedLocustBees bees && bees.hive == item) return true;
         }
