@@ -115,7 +115,7 @@ internal sealed class PresenceSymptom : Symptom
     internal override string RunningState(PlayerControllerB player) =>
         active ? DebugState(player) : "";
 
-    private static bool Observed => Plugin.ShowPresence.Value;
+    private static bool MarkerShown => Plugin.ShowPresence.Value;
 
     internal override string CantPlayReason(PlayerControllerB player)
     {
@@ -393,7 +393,7 @@ internal sealed class PresenceSymptom : Symptom
                 // If the player is still looking at its spot, it first slips somewhere unseen so
                 // the voice never comes from a visible empty point. With the debug marker shown,
                 // visibility is ignored.
-                if (!Observed && Seen(player, distance)) MoveOutOfSightNear(player);
+                if (!MarkerShown && Seen(player, distance)) MoveOutOfSightNear(player);
                 Speak(player);
             }
             if (Time.time >= resumeAt)
@@ -408,7 +408,7 @@ internal sealed class PresenceSymptom : Symptom
             return;
         }
 
-        bool seen = !Observed && Seen(player, distance);
+        bool seen = !MarkerShown && Seen(player, distance);
         // Time seen must be continuous; one unseen frame resets the counter.
         seenFor = seen ? seenFor + Time.deltaTime : 0f;
         if (seen)
